@@ -1,0 +1,10 @@
+namespace NetConfigUDP.Command
+{
+    /// <summary>
+    /// Search broadcast payload. Replies are parsed as DeviceConfiguration.
+    /// </summary>
+    public class SearchCmd
+    {
+        public string Command { get; set; }
+    }
+}
