@@ -16,6 +16,11 @@ namespace NetConfigUDP
         private const int BufferSize = 1024;
 
         /// <summary>
+        /// Where every request is sent. The devices listen on the broadcast address by default.
+        /// </summary>
+        public IPAddress BroadcastAddress { get; set; } = IPAddress.Broadcast;
+
+        /// <summary>
         /// Broadcasts jsonData once and gathers replies until receiveTimeout milliseconds pass. The
         /// result holds one entry per distinct MACAddr and is empty if nobody answers.
         /// </summary>
@@ -50,7 +55,7 @@ namespace NetConfigUDP
                     Console.WriteLine($"本地IP: {(localIPs.Any() ? localIPs.First() : IPAddress.Any)}, 发送的Json数据: {jsonData}");
 
                     var sendBytes = Encoding.UTF8.GetBytes(jsonData);
-                    var broadcastEndpoint = new IPEndPoint(IPAddress.Broadcast, broadcastPort);
+                    var broadcastEndpoint = new IPEndPoint(BroadcastAddress, broadcastPort);
 
                     await udpClient.SendAsync(sendBytes, sendBytes.Length, broadcastEndpoint);
 
@@ -146,7 +151,7 @@ namespace NetConfigUDP
 
                     // 广播发送配置数据
                     var sendBytes = Encoding.UTF8.GetBytes(jsonData);
-                    var broadcastEndpoint = new IPEndPoint(IPAddress.Broadcast, port);
+                    var broadcastEndpoint = new IPEndPoint(BroadcastAddress, port);
                     await udpClient.SendAsync(sendBytes, sendBytes.Length, broadcastEndpoint);
 
                     // 设置接收超时
@@ -191,7 +196,7 @@ namespace NetConfigUDP
 
                 // 广播发送命令数据
                 var sendBytes = Encoding.UTF8.GetBytes(jsonData);
-                var broadcastEndpoint = new IPEndPoint(IPAddress.Broadcast, port);
+                var broadcastEndpoint = new IPEndPoint(BroadcastAddress, port);
                 await udpClient.SendAsync(sendBytes, sendBytes.Length, broadcastEndpoint);
             }
         }
